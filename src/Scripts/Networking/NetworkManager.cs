@@ -1,0 +1,126 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System;
+using UnityEngine;
+using UnityEngine.Networking;
+
+public struct Connection {
+    public IPAddress ip;
+    public IPAddress lan;
+    public int port;
+
+    public Connection(IPAddress ip, IPAddress lan, int port) {
+        this.ip = ip;
+        this.lan = lan;
+        this.port = port;
+    }
+}
+
+public class NetworkManager : MonoBehaviour {
+    static NetworkManager Instance;
+    public static IPEndPoint MyIP;
+    
+    const string GET_URL = "http://lobby-host.example/GetLobbyEntries.php";
+    const string SET_URL = "http://lobby-host.example/SetLobbyEntries.php";
+
+    public GameObject clientPrefab;
+    public GameObject serverPrefab;
+
+    public static GameObject ServerPrefab { get { return Instance.serverPrefab; } }
+    public static GameObject ClientPrefab { get { return Instance.clientPrefab; } }
+    
+    protected Queue<Action> jobQueue;
+
+    private void Awake() {
+        if(!Instance)
+            Instance = this;
+        else
+            Destroy(this.gameObject);
+
+        jobQueue = new Queue<Action>();
+        StartCoroutine(IEGetPublicIP((IPAddress ctx) => MyIP = new IPEndPoint(ctx, 3000)));
+    }
+
+    private void Update() {
+        while(Instance.jobQueue.Count > 0) {
+            Instance.jobQueue.Dequeue().Invoke();
+        }
+    }
+
+    public static IEnumerator IEGetPublicIP(Action<IPAddress> ipRef) {
+        UnityWebRequest myExtIPWWW = UnityWebRequest.Get("http://checkip.dyndns.org");
+        yield return myExtIPWWW.SendWebRequest();
+        string myExtIP = myExtIPWWW.downloadHandler.text;
+        myExtIP = myExtIP.Substring(myExtIP.IndexOf(":") + 1);
+        myExtIP = myExtIP.Substring(0, myExtIP.IndexOf("<"));
+        ipRef.Invoke(IPAddress.Parse(myExtIP.Trim()));
+    }
+
+    public static IEnumerator IEDeleteRoom () {
+        bool gotSent = false;
+        IPAddress myIp = GetLANIP();
+        yield return Instance.StartCoroutine(IEGetPublicIP((IPAddress ctx) => {myIp = ctx;}));
+        
+        string sql = String.Format("DELETE FROM `HorrorLobby` WHERE `HorrorLobby`.`ip` = '{0}' AND `HorrorLobby`.`port` = '{1}'", myIp, 3001);
+        yield return Instance.StartCoroutine(IESend(sql, (bool ctx) => { gotSent = ctx; }));
+        
+        Debug.Log(gotSent ? "[Deleted Lobby]" : "[Delete lobby failed]");
+        Lobby.RefreshLobbyList();
+    }
+
+    public static IEnumerator IESend (string sql, Action<bool> gotSent) {
+        List<IMultipartFormSection> wwwForm = new List<IMultipartFormSection>();
+        wwwForm.Add(new MultipartFormDataSection("sql", sql));
+
+        UnityWebRequest uwr = UnityWebRequest.Post(SET_URL, wwwForm);
+
+        yield return uwr.SendWebRequest();
+        if (uwr.isNetworkError || uwr.isHttpError) {
+            Debug.Log(uwr.error);
+            Debug.Log("Returned NOTHING!");
+            gotSent(false);
+        }
+        else {
+            if(uwr.downloadHandler.text == "1")
+                gotSent.Invoke(true);
+            else
+                gotSent.Invoke(false);
+        }
+    }
+
+    public static IEnumerator IECreateRoom (string roomName, Action onDone) {
+        bool gotSent = false;
+
+        IPAddress myIp = GetLANIP();
+        yield return Instance.StartCoroutine(IEGetPublicIP((IPAddress ctx) => {myIp = ctx;}));
+
+        string sql = string.Format("INSERT INTO HorrorLobby (lobbyname, ip, lan, port) VALUES ('{0}', '{1}', '{2}', '{3}')", EscapeSql(roomName), myIp, GetLANIP(), 3001);
+        Debug.Log(sql);
+        yield return Instance.StartCoroutine(IESend(sql, (bool ctx) => { gotSent = ctx; }));
+        
+        Debug.Log(gotSent ? "[Published Lobby]" : "[Lobby publish failed]");
+        if(gotSent)
+            onDone();
+    }
+
+    static string EscapeSql (string value) {
+        if(value == null) return value;
+        return value.Replace("\\", "\\\\").Replace("'", "''");
+    }
+
+    public static IPAddress GetLANIP () {
+        IPAddress[] ips = Dns.GetHostAddresses(Dns.GetHostName());
+        foreach (IPAddress ip in ips) {
+            if (ip.AddressFamily == AddressFamily.InterNetwork) {
+                return ip;
+            }
+        }
+        return IPAddress.Parse("127.0.0.1");
+    }
+
+    public static void AddJob (Action job) {
+        Instance.jobQueue.Enqueue(job);
+    }
+}
