@@ -10,9 +10,10 @@ public class ClientManager : MonoBehaviour {
     void Awake () {
         if(!Instance) Instance = this;
         else Destroy(this.gameObject);
+        Clients = new Dictionary<IPEndPoint, Client>();
     }
 
     public static void AddClient (IPEndPoint endPoint, Client client) {
-        
+        Clients.Add(endPoint, client);
     }
 }

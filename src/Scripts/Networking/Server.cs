@@ -30,7 +30,10 @@ public class Server : NetworkHandler {
                 case 0: //Client disconnect
                     Debug.Log("[Client Disconnected]");
                     Lobby.LobbyRoom.RemovePlayer(clients[sender].id);
+                    NetworkWriter writer = new NetworkWriter();
+                    writer.WriteDatagram_ServerDisconnect(clients[sender].id);
                     clients.Remove(sender);
+                    SendToAll(writer.AsArray());
                     break;
                 case 1: //Client handshake
                     Debug.Log("[Client Connected]");
