@@ -100,7 +100,6 @@ public class GameScene {
             case "enter": toggle.OnPointerEnter(new PointerEventData()); break;
             case "leave": toggle.OnPointerExit(new PointerEventData()); break;
             case "show": Console.Write(Show()); break;
-            default: Console.WriteLine("Commands: name TEXT, room TEXT, create, join N, refresh, exit, listen PORT, send IP PORT TEXT, toggle, enter, leave, show, quit"); break;
         }
     }
 

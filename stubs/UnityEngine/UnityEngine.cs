@@ -69,8 +69,6 @@ namespace UnityEngine {
                 gameObject.transform.parent = null;
                 foreach (Component component in gameObject.components) component.destroyed = true;
                 GameObject.all.Remove(gameObject);
-            } else if (obj is Component component) {
-                component.gameObject.components.Remove(component);
             }
             obj.destroyed = true;
         }
