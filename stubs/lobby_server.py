@@ -9,6 +9,10 @@ from email.parser import BytesParser
 from http.server import BaseHTTPRequestHandler, HTTPServer
 from urllib.parse import urlsplit
 
+COLUMNS = ['lobbyname', 'ip', 'lan', 'port']
+# What SetLobbyEntries.php does for each action, and the form fields that fill the statement's parameters.
+ACTIONS = {'insert': ('INSERT INTO HorrorLobby VALUES (?, ?, ?, ?)', COLUMNS),
+           'delete': ('DELETE FROM HorrorLobby WHERE ip = ? AND port = ?', ['ip', 'port'])}
 db = sqlite3.connect(':memory:')
 db.execute('CREATE TABLE HorrorLobby (lobbyname TEXT, ip TEXT, lan TEXT, port INTEGER)')
 
@@ -26,14 +30,19 @@ class Handler(BaseHTTPRequestHandler):
         page = urlsplit(self.path).path
         if page.endswith('/GetLobbyEntries.php'):
             form = self.form()
-            rows = db.execute('SELECT %s FROM %s' % (form['sel'], form['table'])).fetchall()
+            columns = [column.strip() for column in form['sel'].split(',')]
+            if form['table'] != 'HorrorLobby' or not set(columns) <= set(COLUMNS):
+                return self.answer('0')
+            rows = db.execute('SELECT %s FROM HorrorLobby' % ', '.join(columns)).fetchall()
             self.answer(''.join('<:>'.join(map(str, row)) + '<|>' for row in rows) or '0')
         elif page.endswith('/SetLobbyEntries.php'):
+            form = self.form()
             try:
-                db.execute(self.form()['sql'])
+                statement, fields = ACTIONS[form['action']]
+                db.execute(statement, [form[field] for field in fields])
                 db.commit()
                 self.answer('1')
-            except sqlite3.Error:
+            except KeyError:
                 self.answer('0')
         else:
             self.do_GET()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -14,17 +15,23 @@ using UnityEngine.Networking;
 // one NetworkHandler, so a test is the host or the member, and a UdpClient on loopback plays the other side.
 public class GameTests {
     static readonly IPEndPoint ServerPort = new IPEndPoint(IPAddress.Loopback, 3001), ClientPort = new IPEndPoint(IPAddress.Loopback, 3000);
-    static Process lobbyService;
+    Process lobbyService;
     GameScene scene;
     TextWriter console;
     StringWriter log;
 
-    [OneTimeSetUp]
-    public void StartLobbyService() {
+    static int FreePort() {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
+        return port;
+    }
+
+    // A new lobby service for each test, so that each starts with no rooms.
+    [SetUp]
+    public void StartLobbyService() {
+        int port = FreePort();
         string root = TestContext.CurrentContext.TestDirectory;
         while (!File.Exists(Path.Combine(root, "stubs/lobby_server.py"))) root = Path.GetDirectoryName(root);
         lobbyService = Process.Start(new ProcessStartInfo("python3", "stubs/lobby_server.py " + port) { WorkingDirectory = root, UseShellExecute = false, RedirectStandardError = true });
@@ -35,7 +42,7 @@ public class GameTests {
         }
     }
 
-    [OneTimeTearDown]
+    [TearDown]
     public void StopLobbyService() { lobbyService.Kill(); }
 
     [SetUp]
@@ -48,7 +55,6 @@ public class GameTests {
 
     [TearDown]
     public void Quit() {
-        Sql("DELETE FROM HorrorLobby");
         Frames.Quit();
         Console.SetOut(console);
         Console.Write(log);
@@ -61,11 +67,12 @@ public class GameTests {
 
     static void Idle() { Assert.That(RunUntil(() => Frames.coroutines.Count == 0), "the frames never went idle"); }
 
-    void Sql(string sql) {
+    void Set(string action, string name, string ip, string lan, int port) {
         bool ran = false;
-        scene.lobby.StartCoroutine(NetworkManager.IESend(sql, sent => ran = sent));
+        var room = new Dictionary<string, string> { { "action", action }, { "lobbyname", name }, { "ip", ip }, { "lan", lan }, { "port", port.ToString() } };
+        scene.lobby.StartCoroutine(NetworkManager.IESend(room, sent => ran = sent));
         Idle();
-        Assert.That(ran, sql);
+        Assert.That(ran, action + " " + name);
     }
 
     static string Rows() {
@@ -118,7 +125,7 @@ public class GameTests {
     // Joins the only room of the lobby; the test's server peer sees the handshake.
     void Join(string ip, string lan, int port, UdpClient server) {
         scene.lobby.input_playerName.text = "Bob";
-        Sql(string.Format("INSERT INTO HorrorLobby (lobbyname, ip, lan, port) VALUES ('Den', '{0}', '{1}', {2})", ip, lan, port));
+        Set("insert", "Den", ip, lan, port);
         Lobby.RefreshLobbyList();
         Idle();
         scene.lobby.lobbyContent.Cast<Transform>().Single().GetComponent<LobbyEntry>().JoinRoom();
@@ -128,12 +135,14 @@ public class GameTests {
 
     [Test]
     public void LobbyListsEachRoomAndNoneWhenEmpty() {
-        Sql("INSERT INTO HorrorLobby VALUES ('Den', '127.0.0.2', '127.0.0.2', 3001), ('Far', '127.0.0.3', '127.0.0.3', 3001)");
+        Set("insert", "Den", "127.0.0.2", "127.0.0.2", 3001);
+        Set("insert", "Far", "127.0.0.3", "127.0.0.3", 3001);
         Lobby.RefreshLobbyList();
         Idle();
         Assert.That(Entries(), Is.EqualTo(new[] { "Den", "Far" }));
 
-        Sql("DELETE FROM HorrorLobby");
+        Set("delete", "Den", "127.0.0.2", "127.0.0.2", 3001);
+        Set("delete", "Far", "127.0.0.3", "127.0.0.3", 3001);
         Lobby.RefreshLobbyList();
         Idle();
         Assert.That(Entries(), Is.Empty);
@@ -142,13 +151,21 @@ public class GameTests {
 
     [Test]
     public void CreateRoomPublishesItListensAndOpensTheRoomUnderThePlayersName() {
-        scene.lobby.input_roomName.text = "Den";
+        scene.lobby.input_roomName.text = @"Ann's \o/ Den";
         scene.lobby.CreateRoom();
         Idle();
-        Assert.That(Rows(), Is.EqualTo("Den<:>127.0.0.1<:>" + NetworkManager.GetLANIP() + "<:>3001<|>"));
-        Assert.That(scene.lobbyRoom.lobbyRoomName.text, Is.EqualTo("Den"));
+        Assert.That(Rows(), Is.EqualTo(@"Ann's \o/ Den<:>127.0.0.1<:>" + NetworkManager.GetLANIP() + "<:>3001<|>"));
+        Assert.That(scene.lobbyRoom.lobbyRoomName.text, Is.EqualTo(@"Ann's \o/ Den"));
         Assert.That(Players(), Is.EqualTo(new[] { "Peter" }));
         Assert.That(Held(3001), "the server listens");
+
+        // When the IP page can't be reached, the lookup leaves the address to the caller.
+        WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", FreePort());
+        bool found = false;
+        scene.lobby.StartCoroutine(NetworkManager.IEGetPublicIP(ip => found = true));
+        Idle();
+        Assert.That(found, Is.False);
+        StringAssert.DoesNotContain("Exception", log.ToString());
     }
 
     [Test]
@@ -204,9 +221,11 @@ public class GameTests {
             Send(ann, ServerPort, w => w.WriteDatagram_ClientDisconnect());
             Expect(ben, w => w.WriteDatagram_ServerDisconnect(101));
             Assert.That(Players(), Is.EqualTo(new[] { "Hank", "Ben" }));
+            Send(ann, ServerPort, w => w.WriteDatagram_ClientDisconnect());
 
             Hello(cal, "Cal");
             Expect(ben, w => w.WriteDatagram_ServerConnectionMessage(101, "Cal"));
+            StringAssert.DoesNotContain("KeyNotFoundException", log.ToString(), "a repeated goodbye is ignored");
         }
     }
 
@@ -218,7 +237,7 @@ public class GameTests {
             Send(server, ClientPort, w => w.WriteDatagram_ServerDisconnect(101));
             Assert.That(RunUntil(() => Players().SequenceEqual(new[] { "Bob" })), "a member drops the leaver");
 
-            Sql("INSERT INTO HorrorLobby VALUES ('Far', '127.0.0.2', '127.0.0.2', 3001)");
+            Set("insert", "Far", "127.0.0.2", "127.0.0.2", 3001);
             scene.lobbyRoom.Exit();
             Idle();
             Expect(server, w => w.WriteDatagram_ClientDisconnect());
@@ -241,11 +260,15 @@ public class GameTests {
     [Test]
     public void ClosingTheRoomDeletesItTellsEveryMemberAndClosesTheSocket() {
         Host("Den");
-        using (UdpClient ann = Peer("127.0.0.1", 0)) {
+        using (UdpClient ann = Peer("127.0.0.1", 0), ben = Peer("127.0.0.1", 0)) {
             Hello(ann, "Ann");
             Expect(ann, w => w.WriteDatagram_ServerConnectionMessage(100, "Hank"));
+            Hello(ben, "Ben");
+            Expect(ann, w => w.WriteDatagram_ServerConnectionMessage(102, "Ben"));
             scene.lobbyRoom.Exit();
+            Send(ben, ServerPort, w => w.WriteDatagram_ClientDisconnect()); // a member leaves as the room closes
             Idle();
+            Expect(ann, w => w.WriteDatagram_ServerDisconnect(102));
             Expect(ann, w => w.WriteDatagram_ServerDisconnect());
             Assert.That(Rows(), Is.EqualTo("0"));
             Assert.That((bool)NetworkHandler.Instance, Is.False);
@@ -315,6 +338,7 @@ public class GameTests {
         Assert.That(Datagram(w => { w.Write('é'); w.Write("é"); }), Is.EqualTo(new byte[] { 0xE9, 0, 2, 0, 0, 0, 0xC3, 0xA9 }));
         reader.ReadInt32();
         StringAssert.Contains("Out of bytes!", log.ToString());
+        Assert.That(new NetworkReader(Datagram(w => w.Write(-1))).ReadString(), Is.Empty, "a bad length reads what is left");
     }
 
     [Test]

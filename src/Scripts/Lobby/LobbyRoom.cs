@@ -48,6 +48,7 @@ public class LobbyRoom : MonoBehaviour {
     public void RemovePlayer (int id) {
         if(!lobbyPlayers.ContainsKey(id)) { 
             Debug.Log("Tried remove player that doesn't exist");
+            return;
         }
 
         LobbyPlayer lobbyPlayer = lobbyPlayers[id];

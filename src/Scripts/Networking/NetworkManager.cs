@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -31,7 +32,7 @@ public class NetworkManager : MonoBehaviour {
     public static GameObject ServerPrefab { get { return Instance.serverPrefab; } }
     public static GameObject ClientPrefab { get { return Instance.clientPrefab; } }
     
-    protected Queue<Action> jobQueue;
+    protected ConcurrentQueue<Action> jobQueue;
 
     private void Awake() {
         if(!Instance)
@@ -39,23 +40,32 @@ public class NetworkManager : MonoBehaviour {
         else
             Destroy(this.gameObject);
 
-        jobQueue = new Queue<Action>();
+        jobQueue = new ConcurrentQueue<Action>();
         StartCoroutine(IEGetPublicIP((IPAddress ctx) => MyIP = new IPEndPoint(ctx, 3000)));
     }
 
     private void Update() {
-        while(Instance.jobQueue.Count > 0) {
-            Instance.jobQueue.Dequeue().Invoke();
+        Action job;
+        while(Instance.jobQueue.TryDequeue(out job)) {
+            job.Invoke();
         }
     }
 
     public static IEnumerator IEGetPublicIP(Action<IPAddress> ipRef) {
         UnityWebRequest myExtIPWWW = UnityWebRequest.Get("http://checkip.dyndns.org");
         yield return myExtIPWWW.SendWebRequest();
+        if (myExtIPWWW.isNetworkError || myExtIPWWW.isHttpError) {
+            Debug.Log(myExtIPWWW.error);
+            yield break;
+        }
         string myExtIP = myExtIPWWW.downloadHandler.text;
         myExtIP = myExtIP.Substring(myExtIP.IndexOf(":") + 1);
-        myExtIP = myExtIP.Substring(0, myExtIP.IndexOf("<"));
-        ipRef.Invoke(IPAddress.Parse(myExtIP.Trim()));
+        IPAddress ip;
+        if (myExtIP.IndexOf("<") < 0 || !IPAddress.TryParse(myExtIP.Substring(0, myExtIP.IndexOf("<")).Trim(), out ip)) {
+            Debug.Log("[Public IP lookup failed]");
+            yield break;
+        }
+        ipRef.Invoke(ip);
     }
 
     public static IEnumerator IEDeleteRoom () {
@@ -63,16 +73,17 @@ public class NetworkManager : MonoBehaviour {
         IPAddress myIp = GetLANIP();
         yield return Instance.StartCoroutine(IEGetPublicIP((IPAddress ctx) => {myIp = ctx;}));
         
-        string sql = String.Format("DELETE FROM `HorrorLobby` WHERE `HorrorLobby`.`ip` = '{0}' AND `HorrorLobby`.`port` = '{1}'", myIp, 3001);
-        yield return Instance.StartCoroutine(IESend(sql, (bool ctx) => { gotSent = ctx; }));
+        Dictionary<string, string> room = new Dictionary<string, string> { { "action", "delete" }, { "ip", myIp.ToString() }, { "port", "3001" } };
+        yield return Instance.StartCoroutine(IESend(room, (bool ctx) => { gotSent = ctx; }));
         
         Debug.Log(gotSent ? "[Deleted Lobby]" : "[Delete lobby failed]");
         Lobby.RefreshLobbyList();
     }
 
-    public static IEnumerator IESend (string sql, Action<bool> gotSent) {
+    public static IEnumerator IESend (Dictionary<string, string> fields, Action<bool> gotSent) {
         List<IMultipartFormSection> wwwForm = new List<IMultipartFormSection>();
-        wwwForm.Add(new MultipartFormDataSection("sql", sql));
+        foreach (KeyValuePair<string, string> field in fields)
+            wwwForm.Add(new MultipartFormDataSection(field.Key, field.Value));
 
         UnityWebRequest uwr = UnityWebRequest.Post(SET_URL, wwwForm);
 
@@ -96,18 +107,13 @@ public class NetworkManager : MonoBehaviour {
         IPAddress myIp = GetLANIP();
         yield return Instance.StartCoroutine(IEGetPublicIP((IPAddress ctx) => {myIp = ctx;}));
 
-        string sql = string.Format("INSERT INTO HorrorLobby (lobbyname, ip, lan, port) VALUES ('{0}', '{1}', '{2}', '{3}')", EscapeSql(roomName), myIp, GetLANIP(), 3001);
-        Debug.Log(sql);
-        yield return Instance.StartCoroutine(IESend(sql, (bool ctx) => { gotSent = ctx; }));
+        Dictionary<string, string> room = new Dictionary<string, string> { { "action", "insert" }, { "lobbyname", roomName }, { "ip", myIp.ToString() }, { "lan", GetLANIP().ToString() }, { "port", "3001" } };
+        Debug.Log(string.Join(", ", room));
+        yield return Instance.StartCoroutine(IESend(room, (bool ctx) => { gotSent = ctx; }));
         
         Debug.Log(gotSent ? "[Published Lobby]" : "[Lobby publish failed]");
         if(gotSent)
             onDone();
-    }
-
-    static string EscapeSql (string value) {
-        if(value == null) return value;
-        return value.Replace("\\", "\\\\").Replace("'", "''");
     }
 
     public static IPAddress GetLANIP () {

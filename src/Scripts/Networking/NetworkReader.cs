@@ -27,6 +27,10 @@ public class NetworkReader {
 
     public string ReadString () {
         int stringLength = ReadInt32();
+        if(stringLength < 0 || stringLength > Length) {
+            Debug.Log("Out of bytes!");
+            stringLength = Length;
+        }
         string returnValue = System.Text.Encoding.UTF8.GetString(Dequeue(stringLength));
         
         return returnValue;

@@ -28,6 +28,7 @@ public class Server : NetworkHandler {
 
             switch (header) {
                 case 0: //Client disconnect
+                    if(!clients.ContainsKey(sender)) break;
                     Debug.Log("[Client Disconnected]");
                     Lobby.LobbyRoom.RemovePlayer(clients[sender].id);
                     NetworkWriter writer = new NetworkWriter();

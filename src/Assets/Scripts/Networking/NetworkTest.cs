@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -24,7 +25,7 @@ public class NetworkTest : MonoBehaviour {
     UdpClient socket;
     Thread listenThread;
 
-    private Queue<Action> JobQueue = new Queue<Action>();
+    private ConcurrentQueue<Action> JobQueue = new ConcurrentQueue<Action>();
 
 
     private void Start () {
@@ -32,8 +33,9 @@ public class NetworkTest : MonoBehaviour {
     }
 
     private void Update() {
-        while(JobQueue.Count > 0) {
-            JobQueue.Dequeue().Invoke();
+        Action job;
+        while(JobQueue.TryDequeue(out job)) {
+            job.Invoke();
         }
     }
 
@@ -78,12 +80,19 @@ public class NetworkTest : MonoBehaviour {
     IEnumerator GetPublicIP() {
         UnityWebRequest myExtIPWWW = UnityWebRequest.Get("http://checkip.dyndns.org");
         yield return myExtIPWWW.SendWebRequest();
+        if (myExtIPWWW.isNetworkError || myExtIPWWW.isHttpError) {
+            Debug.Log(myExtIPWWW.error);
+            yield break;
+        }
         string myExtIP = myExtIPWWW.downloadHandler.text;
         Debug.Log(myExtIP);
         myExtIP = myExtIP.Substring(myExtIP.IndexOf(":") + 1);
+        if (myExtIP.IndexOf("<") < 0) yield break;
         myExtIP = myExtIP.Substring(0, myExtIP.IndexOf("<"));
         Debug.Log(myExtIP);
-        Debug.Log(IPAddress.Parse(myExtIP.Trim()));
+        IPAddress ip;
+        if (IPAddress.TryParse(myExtIP.Trim(), out ip))
+            Debug.Log(ip);
     }
 
     private void AddJob (Action job) {
