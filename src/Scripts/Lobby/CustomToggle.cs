@@ -20,7 +20,7 @@ public class CustomToggle : MonoBehaviour, IPointerClickHandler, IPointerEnterHa
 
     void Start() {
         this.targetText.text = this.isOn ? this.onText : this.offText;
-        this.targetGraphic.color = this.targetGraphic.color = this.isOn ? this.onColor : this.offColor;
+        this.targetGraphic.color = this.isOn ? this.onColor : this.offColor;
     }
 
     public void OnPointerEnter(PointerEventData eventData) {
