@@ -13,8 +13,7 @@ public class NetworkReader {
     }
 
     public int ReadInt32 () {
-        int returnValue = BitConverter.ToInt32(Dequeue(sizeof(int)), 0);
-        return returnValue;
+        return BitConverter.ToInt32(Dequeue(sizeof(int)), 0);
     }
 
     public float ReadFloat () {
@@ -31,9 +30,7 @@ public class NetworkReader {
             Debug.Log("Out of bytes!");
             stringLength = Length;
         }
-        string returnValue = System.Text.Encoding.UTF8.GetString(Dequeue(stringLength));
-        
-        return returnValue;
+        return System.Text.Encoding.UTF8.GetString(Dequeue(stringLength));
     }
 
     private byte[] Dequeue(int range) {
