@@ -88,8 +88,8 @@ public class Server : NetworkHandler {
 
         while (true) {
             isPositionOccupied = false;
-            foreach (KeyValuePair<IPEndPoint,Player> clients in this.clients) {
-                if(this.clients.ContainsKey(clients.Key) && this.clients[clients.Key].id == currentID) {
+            foreach (KeyValuePair<IPEndPoint,Player> client in this.clients) {
+                if(client.Value.id == currentID) {
                     isPositionOccupied = true;
                     break;
                 }
